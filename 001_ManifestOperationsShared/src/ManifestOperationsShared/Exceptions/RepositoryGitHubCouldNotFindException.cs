@@ -1,0 +1,9 @@
+using System;
+
+namespace NORSANEX.Manifests
+{
+    public class RepositoryGitHubCouldNotFindException : Exception
+    {
+        public RepositoryGitHubCouldNotFindException() { }
+    }
+}

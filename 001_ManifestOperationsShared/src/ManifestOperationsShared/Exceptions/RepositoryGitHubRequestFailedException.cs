@@ -1,0 +1,9 @@
+using System;
+
+namespace NORSANEX.Manifests
+{
+    public class RepositoryGitHubRequestFailedException : Exception
+    {
+        public RepositoryGitHubRequestFailedException() { }
+    }
+}

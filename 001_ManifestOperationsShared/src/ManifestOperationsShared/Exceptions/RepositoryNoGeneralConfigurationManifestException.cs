@@ -1,0 +1,7 @@
+namespace NORSANEX.Manifests
+{
+    public class RepositoryNoGeneralConfigurationManifestException : RepositoryInvalidatingException
+    {
+        public RepositoryNoGeneralConfigurationManifestException() { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace NORSANEX.Manifests
+{
+    public class RepositoryNoStandardizedManifestsException : RepositoryInvalidatingException
+    {
+        public RepositoryNoStandardizedManifestsException() { }
+    }
+}

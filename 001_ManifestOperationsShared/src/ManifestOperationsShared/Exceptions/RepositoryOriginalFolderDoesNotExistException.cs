@@ -1,0 +1,7 @@
+namespace NORSANEX.Manifests
+{
+    public class RepositoryOriginalFolderDoesNotExistException : RepositoryInvalidatingException
+    {
+        public RepositoryOriginalFolderDoesNotExistException() { }
+    }
+}

@@ -1,0 +1,7 @@
+namespace NORSANEX.Manifests
+{
+    public class RepositoryParsingDownloadedIndexFailedException : RepositoryInvalidatingException
+    {
+        public RepositoryParsingDownloadedIndexFailedException() { }
+    }
+}

@@ -1,0 +1,72 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using NORSANEX.Manifests.Extensions;
+
+namespace NORSANEX.Manifests {
+    public struct StandardizationSettings : IEquatable<StandardizationSettings> {
+        public bool HidePayloadTopLevelKeys;
+
+        public List<string> SortOrder;
+        public bool ScrubThirdPartyPlaceholders;
+
+        public List<Uri> IconSearchDirectories;
+        public Uri SupportSearchDirectory;
+        public string SupportVersion;
+
+        public Dictionary<string, object> ToPropertyList() {
+            Dictionary<string, object> dictionary = new Dictionary<string, object>();
+
+            dictionary["HidePayloadTopLevelKeys"] = HidePayloadTopLevelKeys;
+            dictionary["ScrubThirdPartyPlaceholders"] = ScrubThirdPartyPlaceholders as object;
+
+            if (SortOrder is List<string> sortOrder) {
+                dictionary["SortOrder"] = sortOrder.OfType<object>().ToList();
+            }
+            if (IconSearchDirectories is List<Uri> iconSearchDirectories) {
+                dictionary["IconSearchDirectories"] = iconSearchDirectories.Select(uri => Uri.UnescapeDataString(uri.AbsolutePath)).OfType<object>().ToList();
+            }
+            if (SupportSearchDirectory is Uri supportSearchDirectory) {
+                dictionary["SupportSearchDirectory"] = Uri.UnescapeDataString(supportSearchDirectory.AbsolutePath);
+            }
+            if (SupportVersion is string supportVersion) {
+                dictionary["SupportVersion"] = supportVersion;
+            }
+
+            return dictionary;
+        }
+
+        public static StandardizationSettings FromPropertyList(Dictionary<string, object> propertyList) {
+            List<Uri> searchDirectories = propertyList.TryGetProperty<List<string>>("IconSearchDirectories")?.Select(
+                (path) => {
+                    if (Uri.TryCreate(path, UriKind.RelativeOrAbsolute, out Uri absoluteUri)) {
+                        return absoluteUri;
+                    }
+
+                    return null;
+                }
+            ).OfType<Uri>().ToList();
+            Uri supportSearchDirectory = propertyList.TryGetProperty<string>("SupportSearchDirectory") is string supportSearchDirectoryString && Uri.TryCreate(supportSearchDirectoryString, UriKind.RelativeOrAbsolute, out Uri supportSearchDirectoryUri) ? supportSearchDirectoryUri : null;
+
+
+            return new StandardizationSettings() {
+                HidePayloadTopLevelKeys = propertyList.TryGetProperty<bool>("HidePayloadTopLevelKeys"),
+                SortOrder = propertyList.TryGetProperty<List<object>>("SortOrder")?.OfType<string>()?.ToList(),
+                ScrubThirdPartyPlaceholders = propertyList.TryGetProperty<bool>("ScrubThirdPartyPlaceholders"),
+                IconSearchDirectories = searchDirectories,
+                SupportSearchDirectory = supportSearchDirectory,
+                SupportVersion = propertyList.TryGetProperty<string>("SupportVersion")
+            };
+        }
+
+        public bool Equals(StandardizationSettings other) {
+            return
+                HidePayloadTopLevelKeys == other.HidePayloadTopLevelKeys &&
+                Utilities.SequencesEqualOrBothNull(SortOrder, other.SortOrder) &&
+                ScrubThirdPartyPlaceholders == other.ScrubThirdPartyPlaceholders &&
+                IconSearchDirectories == other.IconSearchDirectories &&
+                SupportSearchDirectory == other.SupportSearchDirectory &&
+                SupportVersion == other.SupportVersion;
+        }
+    }
+}
