@@ -471,7 +471,7 @@ namespace NORSANEX.Manifests
             return listOfManifests;
         }
 
-        public Uri UriUnderOriginal(string[] pathComponents)
+        public Uri UriUnderOriginal(params string[] pathComponents)
         {
             return UriUnderOriginal(Path.Combine(pathComponents));
         }

@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Xunit;
+using static NORSANEX.Manifests.Tests.Manifests;
+
+namespace NORSANEX.Manifests.Tests
+{
+    public class DomainMergerTests
+    {
+        [Fact]
+        public void MergesTheFilesOfOneDomain()
+        {
+            using var folder = new TestFolder();
+            var first = Manifest("com.example.app", Later, Key("Shared"), Key("OnlyFirst"));
+            first["pfm_platforms"] = List("macOS");
+            var second = Manifest("com.example.app", Earlier, Key("Shared"), Key("OnlySecond", "string", ("pfm_platforms", List("iOS"))));
+            second["pfm_platforms"] = List("iOS");
+
+            var merged = DomainMerger.MergeManifests(new List<Uri> { new Uri(folder.Write("a.plist", first)), new Uri(folder.Write("b.plist", second)) });
+
+            Assert.Equal(new[] { "OnlyFirst", "OnlySecond", "Shared" }, Names(merged));
+            Assert.Equal(new[] { "iOS", "macOS" }, Strings(merged["pfm_platforms"]));
+            Assert.Equal(Later, merged["pfm_last_modified"]);
+            Assert.Equal(new[] { "macOS" }, Strings(Subkey(merged, "OnlyFirst")["pfm_platforms"]));
+            Assert.Equal(new[] { "iOS" }, Strings(Subkey(merged, "OnlySecond")["pfm_platforms"]));
+            Assert.False(Subkey(merged, "Shared").ContainsKey("pfm_platforms")); // same as its parent's
+        }
+
+        [Fact]
+        public void AFileThatIsNotAPropertyListThrows()
+        {
+            using var folder = new TestFolder();
+            File.WriteAllText(folder["broken.plist"], "this is not a property list");
+
+            var exception = Assert.ThrowsAny<Exception>(() => DomainMerger.MergeManifests(new List<Uri> { new Uri(folder["broken.plist"]) }));
+
+            Assert.Equal("ErrorOpenningPlist", exception.GetType().Name);
+        }
+    }
+}
