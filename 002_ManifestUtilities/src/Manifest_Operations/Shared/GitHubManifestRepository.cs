@@ -363,7 +363,7 @@ namespace NORSANEX.Manifests
 
         private async Task DownloadIndividualFileAsync(Uri downloadAddress, Uri savingLocation, CancellationToken cancellationToken)
         {
-            if (UpdatingManifestRepository.IsPathSanitary(savingLocation.LocalPath) is false)
+            if (UpdatingManifestRepository.IsPathSanitary(LocalStorageRootDirectory.MakeRelativeUriUnescaped(savingLocation).OriginalString) is false)
             {
                 return;
             }

@@ -260,7 +260,7 @@ namespace NORSANEX.Manifests
                 }
             }
 
-            foreach (var indexItem in newModificationIndex.Where(item => !standardizedToRemoveUris.Contains(UriUnderStandardized(item.RelativeStandardizedLocation))).ToList())
+            foreach (var indexItem in newModificationIndex.Where(item => originalAndStandardizedMap.Keys.Contains(UriUnderOriginal(item.RelativeOriginalLocation))).ToList())
             {
                 var domain = Path.GetFileNameWithoutExtension(indexItem.RelativeStandardizedLocation.OriginalString);
 
@@ -580,7 +580,7 @@ namespace NORSANEX.Manifests
             }
 
             var outputPath = UriUnderBase(StandardizedManifestsDirectory, baseName + ".plist");
-            if (outputPath == null || !IsPathSanitary(outputPath.LocalPath))
+            if (outputPath == null || !IsPathSanitary(StandardizedManifestsDirectory.MakeRelativeUriUnescaped(outputPath).OriginalString))
             {
                 return null;
             }
@@ -608,7 +608,7 @@ namespace NORSANEX.Manifests
             var standardizedManifestRelativeUris = standardizedManifests.Select(manifestUri => StandardizedManifestsDirectory.MakeRelativeUriUnescaped(manifestUri)).ToList();
 
             // Enumerate files from the original directory to determine what originals are now present on the disk. This creates relative URIs.
-            var currentOriginalManifests = EnumeratedOriginalManifests().Where(uri => IsPathSanitary(uri.LocalPath)).ToList();
+            var currentOriginalManifests = EnumeratedOriginalManifests().Where(uri => IsPathSanitary(OriginalManifestsDirectory.MakeRelativeUriUnescaped(uri).OriginalString)).ToList();
             var currentOriginalManifestsRelativeUris = currentOriginalManifests.Select(manifestUri => OriginalManifestsDirectory.MakeRelativeUriUnescaped(manifestUri)).ToList();
 
             // Get the modification times for each plist in currentManifestsRelativePaths.
