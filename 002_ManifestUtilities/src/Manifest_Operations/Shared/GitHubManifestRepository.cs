@@ -13,6 +13,11 @@ namespace NORSANEX.Manifests
     {
         public static readonly HttpClient HttpClient = new HttpClient();
 
+        /// <summary>
+        /// The server of the repositories' raw files, that every download address is built on.
+        /// </summary>
+        public static Uri UserContentHostUri { get; set; } = new Uri("https://raw.githubusercontent.com/");
+
         public Uri RepositoryAddress { get; private set; }
         public string Branch;
 
@@ -24,7 +29,7 @@ namespace NORSANEX.Manifests
             {
                 if (RepositoryAddress.Host == "github.com" || RepositoryAddress.Host == "www.github.com")
                 {
-                    return new Uri(new Uri(new Uri("https://raw.githubusercontent.com/"), RepositoryAddress.PathAndQuery.Trim('/') + "/"), Branch.Trim('/') + "/");
+                    return new Uri(new Uri(UserContentHostUri, RepositoryAddress.PathAndQuery.Trim('/') + "/"), Branch.Trim('/') + "/");
                 }
                 return null;
             }
