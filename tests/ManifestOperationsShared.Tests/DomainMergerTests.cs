@@ -28,6 +28,38 @@ namespace NORSANEX.Manifests.Tests
         }
 
         [Fact]
+        public void MergeOptionsDecideNewSubkeysAndReferenceDescriptions()
+        {
+            Dictionary<string, object> First() => Manifest("com.example.app", Earlier, Key("A", "string", ("pfm_description_reference", "reference")));
+            var second = Manifest("com.example.app", Earlier, Key("A", "string", ("pfm_description", "described")), Key("B"));
+
+            var skipping = DomainMerger.MergeManifests(new List<Dictionary<string, object>> { First(), second }, DomainMerger.MergeOptions.SkipNewSubkeys | DomainMerger.MergeOptions.MergingReferenceDescriptions);
+            var plain = DomainMerger.MergeManifests(new List<Dictionary<string, object>> { First(), second });
+
+            Assert.Equal(new[] { "A" }, Names(skipping));
+            Assert.Equal("described", Subkey(skipping, "A")["pfm_description"]);
+            Assert.False(Subkey(skipping, "A").ContainsKey("pfm_description_reference"));
+            Assert.Equal(new[] { "A", "B" }, Names(plain));
+            Assert.Equal("reference", Subkey(plain, "A")["pfm_description_reference"]);
+        }
+
+        [Fact]
+        public void SubkeyPlatformsAreCutToTheirParents()
+        {
+            var nested = Key("Nested", "string", ("pfm_platforms", List("macOS", "tvOS")));
+            var manifest = Manifest("com.example.app", Earlier, Key("Parent", "dictionary", ("pfm_subkeys", List(nested))), Key("NotOnIOS", "string", ("pfm_n_platforms", List("iOS"))));
+            manifest["pfm_platforms"] = List("macOS", "iOS");
+
+            var merged = DomainMerger.MergeManifests(new List<Dictionary<string, object>> { manifest });
+
+            var parent = Subkey(merged, "Parent");
+            Assert.False(parent.ContainsKey("pfm_platforms"));
+            Assert.Equal(new[] { "macOS" }, Strings(Subkey(parent, "Nested")["pfm_platforms"]));
+            Assert.Equal(new[] { "macOS" }, Strings(Subkey(merged, "NotOnIOS")["pfm_platforms"]));
+            Assert.False(Subkey(merged, "NotOnIOS").ContainsKey("pfm_n_platforms"));
+        }
+
+        [Fact]
         public void AFileThatIsNotAPropertyListThrows()
         {
             using var folder = new TestFolder();
