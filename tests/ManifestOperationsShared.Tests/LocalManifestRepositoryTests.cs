@@ -101,6 +101,23 @@ namespace NORSANEX.Manifests.Tests
         }
 
         [Fact]
+        public void NoteSupervisionSettingMarksSupervisedKeysUntilTurnedOff()
+        {
+            using var folder = new TestFolder();
+            folder.Write("originals/Configuration.plist", Manifest("", Earlier, Key("PayloadDisplayName")));
+            folder.Write("originals/com.example.app.plist", Manifest("com.example.app", Earlier, Key("Lock", "boolean", ("pfm_title", "Lock"), ("pfm_imazing_supervision_required", true))));
+            string Title() => (string)Subkey(folder.Read("store/standardized/com.example.app.plist"), "Lock")["pfm_title"];
+
+            var noting = new LocalManifestRepository(folder.Uri("store"), folder.Uri("originals"));
+            noting.StandardizationSettings.NoteSupervision = true;
+            noting.CheckForUpdatesAndUpdate();
+            Assert.Equal("Lock (supervised only)", Title());
+
+            new LocalManifestRepository(folder.Uri("store"), folder.Uri("originals")).CheckForUpdatesAndUpdate();
+            Assert.Equal("Lock", Title());
+        }
+
+        [Fact]
         public void ReportsAMissingOrEmptyFolderAndAMissingGeneralManifest()
         {
             using var folder = new TestFolder();

@@ -6,6 +6,7 @@ using NORSANEX.Manifests.Extensions;
 namespace NORSANEX.Manifests {
     public struct StandardizationSettings : IEquatable<StandardizationSettings> {
         public bool HidePayloadTopLevelKeys;
+        public bool NoteSupervision;
 
         public List<string> SortOrder;
         public bool ScrubThirdPartyPlaceholders;
@@ -18,6 +19,7 @@ namespace NORSANEX.Manifests {
             Dictionary<string, object> dictionary = new Dictionary<string, object>();
 
             dictionary["HidePayloadTopLevelKeys"] = HidePayloadTopLevelKeys;
+            dictionary["NoteSupervision"] = NoteSupervision;
             dictionary["ScrubThirdPartyPlaceholders"] = ScrubThirdPartyPlaceholders as object;
 
             if (SortOrder is List<string> sortOrder) {
@@ -51,6 +53,7 @@ namespace NORSANEX.Manifests {
 
             return new StandardizationSettings() {
                 HidePayloadTopLevelKeys = propertyList.TryGetProperty<bool>("HidePayloadTopLevelKeys"),
+                NoteSupervision = propertyList.TryGetProperty<bool>("NoteSupervision"),
                 SortOrder = propertyList.TryGetProperty<List<object>>("SortOrder")?.OfType<string>()?.ToList(),
                 ScrubThirdPartyPlaceholders = propertyList.TryGetProperty<bool>("ScrubThirdPartyPlaceholders"),
                 IconSearchDirectories = searchDirectories,
@@ -62,6 +65,7 @@ namespace NORSANEX.Manifests {
         public bool Equals(StandardizationSettings other) {
             return
                 HidePayloadTopLevelKeys == other.HidePayloadTopLevelKeys &&
+                NoteSupervision == other.NoteSupervision &&
                 Utilities.SequencesEqualOrBothNull(SortOrder, other.SortOrder) &&
                 ScrubThirdPartyPlaceholders == other.ScrubThirdPartyPlaceholders &&
                 IconSearchDirectories == other.IconSearchDirectories &&

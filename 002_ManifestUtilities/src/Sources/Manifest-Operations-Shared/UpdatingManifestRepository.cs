@@ -390,6 +390,7 @@ namespace NORSANEX.Manifests
             var genericSupport = new GenericSupport
             {
                 HidePayloadTopLevelKeys = this.StandardizationSettings.HidePayloadTopLevelKeys,
+                NoteSupervision = this.StandardizationSettings.NoteSupervision,
                 IconSearchDirectoryUris = this.StandardizationSettings.IconSearchDirectories,
                 SortOrder = this.StandardizationSettings.SortOrder,
                 ScrubThirdPartyPlaceholders = this.StandardizationSettings.ScrubThirdPartyPlaceholders
