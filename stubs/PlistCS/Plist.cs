@@ -1,9 +1,8 @@
 // Stand-in for the PlistCS library (PlistCS.Plist), which no package registry serves.
 // It has only the members that this library calls, and hands the parsing and writing of
-// property lists to the NuGet package plist-cil (Claunia.PropertyList).
+// property lists to the NuGet package plist-cil 2.1.0 (Claunia.PropertyList).
 using System;
 using System.Collections;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
