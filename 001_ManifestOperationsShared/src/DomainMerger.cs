@@ -161,14 +161,14 @@ namespace NORSANEX.Manifests {
                         if (targetSubkey.TryGetValue("pfm_subkeys", out var targetListHolder)) {
                             if (targetListHolder is List<object> targetList) {
                                 if (targetList.Count() > 0) {
-                                    MergeSourceSubkeysListToTarget(targetList, sourceList, sourceParentPlatforms, isArrayKey);
+                                    MergeSourceSubkeysListToTarget(targetList, sourceList, sourceSubkeyPlatform, isArrayKey);
                                     break;
                                 }
                             }
                         }
 
                         var subkeys = sourceList.ToList();
-                        AddPlatformsToSubkeysRecursively(subkeys, sourceParentPlatforms);
+                        AddPlatformsToSubkeysRecursively(subkeys, sourceSubkeyPlatform);
 
                         targetSubkey[entry.Key] = subkeys;
                         break;

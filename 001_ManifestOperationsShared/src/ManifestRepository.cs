@@ -27,12 +27,12 @@ namespace NORSANEX.Manifests {
             var iconDirectoryArray = this.IconSearchDirectories;
             if (iconDirectoryArray != null) {
                 dictionary["IconSearchDirectories"] = iconDirectoryArray
-                        .Select(uri => System.Uri.UnescapeDataString(uri.AbsolutePath))
+                        .Select(uri => System.Uri.UnescapeDataString(uri.IsAbsoluteUri ? uri.AbsolutePath : uri.OriginalString))
                         .OfType<object>().ToList();
             }
             var supportSearchDirectory = this.SupportSearchDirectory;
             if (supportSearchDirectory != null) {
-                dictionary["SupportSearchDirectory"] = System.Uri.UnescapeDataString(supportSearchDirectory.AbsolutePath);
+                dictionary["SupportSearchDirectory"] = System.Uri.UnescapeDataString(supportSearchDirectory.IsAbsoluteUri ? supportSearchDirectory.AbsolutePath : supportSearchDirectory.OriginalString);
             }
 
             return dictionary;
@@ -43,13 +43,13 @@ namespace NORSANEX.Manifests {
             var iconDirectories = TryGetProperty<List<object>>(propertyList, "IconSearchDirectories");
             var urlsForIconSearchDirectories = iconDirectories == null ?
                 null :
-                iconDirectories.OfType<string>().Select((path) => { return System.Uri.TryCreate(path, System.UriKind.RelativeOrAbsolute, out var iconSearchDirectory) ? iconSearchDirectory : null; })
+                iconDirectories.OfType<string>().Select((path) => { return System.Uri.TryCreate(path, System.UriKind.Absolute, out var iconSearchDirectory) || System.Uri.TryCreate(path, System.UriKind.RelativeOrAbsolute, out iconSearchDirectory) ? iconSearchDirectory : null; })
                     .OfType<System.Uri>()
                     .ToList();
 
             // Read SupportSearchDirectory
             var supportDirectoryPath = TryGetProperty<string>(propertyList, "SupportSearchDirectory");
-            var supportSearchDirectory = supportDirectoryPath != null && System.Uri.TryCreate(supportDirectoryPath, System.UriKind.RelativeOrAbsolute, out var parsedSupportSearchDirectory) ?
+            var supportSearchDirectory = supportDirectoryPath != null && (System.Uri.TryCreate(supportDirectoryPath, System.UriKind.Absolute, out var parsedSupportSearchDirectory) || System.Uri.TryCreate(supportDirectoryPath, System.UriKind.RelativeOrAbsolute, out parsedSupportSearchDirectory)) ?
                 parsedSupportSearchDirectory :
                 null;
 
@@ -68,7 +68,7 @@ namespace NORSANEX.Manifests {
                 this.NoteSupervision == other.NoteSupervision &&
                 (this.SortOrder == other.SortOrder || (this.SortOrder != null && other.SortOrder != null && this.SortOrder.SequenceEqual(other.SortOrder))) &&
                 this.ScrubThirdPartyPlaceholders == other.ScrubThirdPartyPlaceholders &&
-                this.IconSearchDirectories == other.IconSearchDirectories &&
+                (this.IconSearchDirectories == other.IconSearchDirectories || (this.IconSearchDirectories != null && other.IconSearchDirectories != null && this.IconSearchDirectories.SequenceEqual(other.IconSearchDirectories))) &&
                 this.SupportSearchDirectory == other.SupportSearchDirectory;
         }
 

@@ -57,6 +57,12 @@ namespace NORSANEX.Manifests.Tests
             Assert.Equal(new[] { "macOS" }, Strings(Subkey(parent, "Nested")["pfm_platforms"]));
             Assert.Equal(new[] { "macOS" }, Strings(Subkey(merged, "NotOnIOS")["pfm_platforms"]));
             Assert.False(Subkey(merged, "NotOnIOS").ContainsKey("pfm_n_platforms"));
+
+            var bare = Manifest("com.example.app", Earlier, Key("Parent", "dictionary"));
+            var restricted = Manifest("com.example.app", Earlier, Key("Parent", "dictionary", ("pfm_platforms", List("macOS")), ("pfm_subkeys", List(Key("Child")))));
+            bare["pfm_platforms"] = restricted["pfm_platforms"] = List("macOS", "iOS");
+            var withChild = Subkey(DomainMerger.MergeManifests(new List<Dictionary<string, object>> { bare, restricted }), "Parent");
+            Assert.Equal(new[] { "macOS" }, Strings(Subkey(withChild, "Child")["pfm_platforms"]));
         }
 
         [Fact]

@@ -63,6 +63,8 @@ namespace NORSANEX.Manifests.Tests
             var reloaded = new GitHubManifestRepository(folder.Uri("store"), Address, "main").LastUpdates;
             Assert.Equal(new[] { "Configuration", "com.apple.dock", "com.example.app" }, reloaded.UpdateResultsItems.Select(item => item.Domain).OrderBy(domain => domain, StringComparer.Ordinal));
             Assert.All(reloaded.UpdateResultsItems, item => Assert.Equal(UpdateResultsItem.UpdateStatuses.Updated, item.Status));
+            Assert.True(reloaded.Equals(new GitHubManifestRepository(folder.Uri("store"), Address, "main").LastUpdates));
+            Assert.False(reloaded.Equals(null));
         }
 
         [Fact]

@@ -118,13 +118,45 @@ namespace NORSANEX.Manifests.Tests
         }
 
         [Fact]
+        public void AnOriginalWithoutAModificationDateIsStandardized()
+        {
+            using var folder = new TestFolder();
+            folder.Write("originals/Configuration.plist", Manifest("", Earlier, Key("PayloadDisplayName")));
+            var undated = Manifest("com.example.app", Earlier, Key("First"));
+            undated.Remove("pfm_last_modified");
+            folder.Write("originals/com.example.app.plist", undated);
+            var repository = new LocalManifestRepository(folder.Uri("store"), folder.Uri("originals"));
+
+            repository.CheckForUpdatesAndUpdate();
+
+            Assert.Empty(repository.Status.Exceptions);
+            Assert.Equal(UpdateResultsItem.UpdateStatuses.Updated, repository.Status.LastResults["com.example.app"].Status);
+        }
+
+        [Fact]
+        public void SavedSettingsWithFoldersReadBackAsUnchanged()
+        {
+            using var folder = new TestFolder();
+            WriteOriginals(folder);
+            var repository = new LocalManifestRepository(folder.Uri("store"), folder.Uri("originals"));
+            repository.StandardizationSettings.IconSearchDirectories = new List<Uri> { folder.Uri("icons") };
+            repository.StandardizationSettings.SupportSearchDirectory = folder.Uri("support");
+            repository.CheckForUpdatesAndUpdate();
+            var results = repository.Status.LastResults;
+
+            repository.CheckForUpdatesAndUpdate();
+
+            Assert.Same(results, repository.Status.LastResults);
+            var relative = new StandardizationSettings { IconSearchDirectories = new List<Uri> { new Uri("icons/", UriKind.Relative) }, SupportSearchDirectory = new Uri("support/", UriKind.Relative) };
+            Assert.True(relative.Equals(StandardizationSettings.FromPropertyList(relative.ToPropertyList())));
+        }
+
+        [Fact]
         public void ReportsAMissingOrEmptyFolderAndAMissingGeneralManifest()
         {
             using var folder = new TestFolder();
 
-            Directory.CreateDirectory(folder["gone"]);
             var missing = new LocalManifestRepository(folder.Uri("store-gone"), folder.Uri("gone"));
-            Directory.Delete(folder["gone"]);
             missing.CheckForUpdatesAndUpdate();
             Assert.IsType<RepositoryOriginalFolderDoesNotExistException>(Assert.Single(missing.Status.Exceptions));
 

@@ -34,8 +34,9 @@ namespace NORSANEX.Manifests {
 
         public bool Equals(LastUpdates other) {
             return
+                other != null &&
                 UpdateTime == other.UpdateTime &&
-                UpdateResultsItems.Equals(other.UpdateResultsItems);
+                Utilities.SequencesEqualOrBothNull(UpdateResultsItems, other.UpdateResultsItems);
         }
     }
 }

@@ -26,10 +26,10 @@ namespace NORSANEX.Manifests {
                 dictionary["SortOrder"] = sortOrder.OfType<object>().ToList();
             }
             if (IconSearchDirectories is List<Uri> iconSearchDirectories) {
-                dictionary["IconSearchDirectories"] = iconSearchDirectories.Select(uri => Uri.UnescapeDataString(uri.AbsolutePath)).OfType<object>().ToList();
+                dictionary["IconSearchDirectories"] = iconSearchDirectories.Select(uri => Uri.UnescapeDataString(uri.IsAbsoluteUri ? uri.AbsolutePath : uri.OriginalString)).OfType<object>().ToList();
             }
             if (SupportSearchDirectory is Uri supportSearchDirectory) {
-                dictionary["SupportSearchDirectory"] = Uri.UnescapeDataString(supportSearchDirectory.AbsolutePath);
+                dictionary["SupportSearchDirectory"] = Uri.UnescapeDataString(supportSearchDirectory.IsAbsoluteUri ? supportSearchDirectory.AbsolutePath : supportSearchDirectory.OriginalString);
             }
             if (SupportVersion is string supportVersion) {
                 dictionary["SupportVersion"] = supportVersion;
@@ -39,16 +39,16 @@ namespace NORSANEX.Manifests {
         }
 
         public static StandardizationSettings FromPropertyList(Dictionary<string, object> propertyList) {
-            List<Uri> searchDirectories = propertyList.TryGetProperty<List<string>>("IconSearchDirectories")?.Select(
+            List<Uri> searchDirectories = propertyList.TryGetProperty<List<object>>("IconSearchDirectories")?.OfType<string>().Select(
                 (path) => {
-                    if (Uri.TryCreate(path, UriKind.RelativeOrAbsolute, out Uri absoluteUri)) {
+                    if (Uri.TryCreate(path, UriKind.Absolute, out Uri absoluteUri) || Uri.TryCreate(path, UriKind.RelativeOrAbsolute, out absoluteUri)) {
                         return absoluteUri;
                     }
 
                     return null;
                 }
             ).OfType<Uri>().ToList();
-            Uri supportSearchDirectory = propertyList.TryGetProperty<string>("SupportSearchDirectory") is string supportSearchDirectoryString && Uri.TryCreate(supportSearchDirectoryString, UriKind.RelativeOrAbsolute, out Uri supportSearchDirectoryUri) ? supportSearchDirectoryUri : null;
+            Uri supportSearchDirectory = propertyList.TryGetProperty<string>("SupportSearchDirectory") is string supportSearchDirectoryString && (Uri.TryCreate(supportSearchDirectoryString, UriKind.Absolute, out Uri supportSearchDirectoryUri) || Uri.TryCreate(supportSearchDirectoryString, UriKind.RelativeOrAbsolute, out supportSearchDirectoryUri)) ? supportSearchDirectoryUri : null;
 
 
             return new StandardizationSettings() {
@@ -68,7 +68,7 @@ namespace NORSANEX.Manifests {
                 NoteSupervision == other.NoteSupervision &&
                 Utilities.SequencesEqualOrBothNull(SortOrder, other.SortOrder) &&
                 ScrubThirdPartyPlaceholders == other.ScrubThirdPartyPlaceholders &&
-                IconSearchDirectories == other.IconSearchDirectories &&
+                Utilities.SequencesEqualOrBothNull(IconSearchDirectories, other.IconSearchDirectories) &&
                 SupportSearchDirectory == other.SupportSearchDirectory &&
                 SupportVersion == other.SupportVersion;
         }

@@ -60,6 +60,10 @@ namespace NORSANEX.Manifests
             originalManifestsDirectory = Utilities.FastenDirectoryUri(originalManifestsLocation);
             isProfileManifestsRepository = CheckIfProfileManifestsRepository();
             
+            if (!Directory.Exists(OriginalManifestsDirectory.LocalPath))
+            {
+                return;
+            }
             FileSystemWatcher = new FileSystemWatcher();
             FileSystemWatcher.Path = OriginalManifestsDirectory.LocalPath;
             FileSystemWatcher.NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName;

@@ -188,7 +188,7 @@ namespace NORSANEX.Manifests
 						{
 							if (!options.HasFlag(MergeOptions.SkipNewSubkeys)) {
 								var subkeysListCopy = sourceSubkeysList.ToList();
-								AddPlatformsToSubkeysRecursively(subkeysListCopy, sourceParentPlatforms);
+								AddPlatformsToSubkeysRecursively(subkeysListCopy, currentPlatforms);
 								targetSubkey[pair.Key] = subkeysListCopy;
 							}
 						}

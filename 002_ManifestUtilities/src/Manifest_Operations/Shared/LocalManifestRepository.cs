@@ -39,6 +39,10 @@ namespace NORSANEX.Manifests
         {
             originalManifestsDirectory = Utilities.FastenDirectoryUri(originalManifestsLocation);
             isProfileManifestsRepository = CheckIfProfileManifestsRepository();
+            if (Directory.Exists(OriginalManifestsDirectory.LocalPath) is false)
+            {
+                return;
+            }
             FileSystemWatcher fileSystemWatcher = new FileSystemWatcher();
             fileSystemWatcher.Path = OriginalManifestsDirectory.LocalPath;
             fileSystemWatcher.NotifyFilter = NotifyFilters.FileName | NotifyFilters.LastWrite;

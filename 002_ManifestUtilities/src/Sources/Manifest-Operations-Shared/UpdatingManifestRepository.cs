@@ -422,8 +422,10 @@ namespace NORSANEX.Manifests
             var originalStandardizedDateMap = new Dictionary<Uri, DateTime>();
             foreach (var key in originalUriToStandardizedUriMap.Keys)
             {
-                var date = manifestModificationDatesMap[key];
-                originalStandardizedDateMap[key] = date;
+                if (manifestModificationDatesMap.TryGetValue(key, out var date))
+                {
+                    originalStandardizedDateMap[key] = date;
+                }
             }
 
             return (originalUriToStandardizedUriMap, originalStandardizedDateMap);
