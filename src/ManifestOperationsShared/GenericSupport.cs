@@ -21,9 +21,9 @@ namespace NORSANEX.Manifests {
                 int currentIndex = 0;
                 var newSortOrder = new Dictionary<string, int>();
                 if (value != null) {
-                    foreach (var value1 in value) {
-                        foreach (var value2 in value1.Split(',')) {
-                            newSortOrder[value2.Trim()] = currentIndex;
+                    foreach (var entry in value) {
+                        foreach (var domain in entry.Split(',')) {
+                            newSortOrder[domain.Trim()] = currentIndex;
                         }
 
                         currentIndex = currentIndex + 10;
@@ -95,8 +95,8 @@ namespace NORSANEX.Manifests {
                         foreach (var knownpayloadKey in keys) {
                             var shouldBeVisible = true;
                             if (knownpayloadKey.TryGetValue("pfm_imazing_user_visible", out var userVisibilityAttribute)) {
-                                if (userVisibilityAttribute is bool) {
-                                    if ((bool)userVisibilityAttribute) {
+                                if (userVisibilityAttribute is bool userVisible) {
+                                    if (userVisible) {
                                         shouldBeVisible = false;
                                     }
                                 }
@@ -119,10 +119,10 @@ namespace NORSANEX.Manifests {
 
                 // Add supervision type
                 if (this.NoteSupervision &&
-                    subkey.TryGetValue("pfm_imazing_supervision_required", out var ignoreValue) &&
-                    ignoreValue is bool) {
-                    if ((bool)ignoreValue && subkey.TryGetValue("pfm_type", out var lookupValue)) {
-                        if (lookupValue is string someString && someString == "boolean" &&
+                    subkey.TryGetValue("pfm_imazing_supervision_required", out var supervisionRequiredValue) &&
+                    supervisionRequiredValue is bool supervisionRequired) {
+                    if (supervisionRequired && subkey.TryGetValue("pfm_type", out var typeValue)) {
+                        if (typeValue is string typeString && typeString == "boolean" &&
                             subkey.TryGetValue("pfm_title", out var titleValue)) {
                             if (titleValue is string titleName) {
                                 subkey["pfm_title"] = titleName + " (supervised only)";

@@ -325,7 +325,7 @@ namespace NORSANEX.Manifests
             {
                 if (writer != null)
                 {
-                    ((IDisposable)writer).Dispose();
+                    writer.Dispose();
                 }
             }
 
@@ -361,7 +361,7 @@ namespace NORSANEX.Manifests
             {
                 if (writer != null)
                 {
-                    ((IDisposable)writer).Dispose();
+                    writer.Dispose();
                 }
             }
         }
@@ -420,8 +420,8 @@ namespace NORSANEX.Manifests
             List<IndexItem> indexUpdates = new List<IndexItem>();
             foreach (var record in result)
             {
-                string indexDomain = record.Key;
-                if (indexDomain == "ManagedPreferencesDeveloper")
+                string category = record.Key;
+                if (category == "ManagedPreferencesDeveloper")
                 {
                     continue;
                 }
@@ -433,21 +433,21 @@ namespace NORSANEX.Manifests
 
                 foreach (var update in recordDef)
                 {
-                    string localPath = update.Key;
+                    string domain = update.Key;
 
-                    if (update.Value is Dictionary<string, object> localPathAttributes is false)
+                    if (update.Value is Dictionary<string, object> domainAttributes is false)
                     {
                         continue;
                     }
 
                     DateTime? lastUpdated = null;
-                    if (localPathAttributes.TryGetValue("modified", out object readDateValue)
+                    if (domainAttributes.TryGetValue("modified", out object readDateValue)
                         && readDateValue is DateTime readDate)
                     {
                         lastUpdated = readDate;
                     }
 
-                    string resolvedLocalPath = localPathAttributes.TryGetValue("path", out object value2) ? value2 as string : null;
+                    string resolvedLocalPath = domainAttributes.TryGetValue("path", out object pathObject) ? pathObject as string : null;
 
                     if (UpdatingManifestRepository.IsPathSanitary(resolvedLocalPath) is false)
                     {
@@ -455,14 +455,14 @@ namespace NORSANEX.Manifests
                     }
 
                     long? version = null;
-                    if (localPathAttributes.TryGetValue("version", out object readVersionNumber) && readVersionNumber is long readVersionNumberLong)
+                    if (domainAttributes.TryGetValue("version", out object readVersionNumber) && readVersionNumber is long readVersionNumberLong)
                     {
                         version = readVersionNumberLong;
                     }
 
                     IndexItem newIndexUpdate = new IndexItem
                     {
-                        indexDomain = localPath,
+                        indexDomain = domain,
                         Modified = lastUpdated,
                         Path = resolvedLocalPath,
                         Version = version

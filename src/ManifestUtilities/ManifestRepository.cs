@@ -9,16 +9,16 @@ namespace NORSANEX.Manifests
     {
         public virtual List<Uri> EnumerateStandardizedManifests()
         {
-            List<Uri> URLs = new List<Uri>();
+            List<Uri> uris = new List<Uri>();
             try
             {
                 IEnumerable<string> paths = Directory.EnumerateFiles(StandardizedManifestsDirectory.LocalPath, "*." + GlobalConstants.PlistFileExtention, SearchOption.AllDirectories);
-                URLs.AddRange(paths.Select((string URL) => new Uri(URL)));
+                uris.AddRange(paths.Select(path => new Uri(path)));
             }
             catch
             {
             }
-            return URLs;
+            return uris;
         }
 
         // Manifests that cannot be resolved or are otherwise invalid are 'dropped' in the returned Dictionary of successfully resolved manifests.

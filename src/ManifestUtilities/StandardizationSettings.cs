@@ -20,7 +20,7 @@ namespace NORSANEX.Manifests {
 
             dictionary["HidePayloadTopLevelKeys"] = HidePayloadTopLevelKeys;
             dictionary["NoteSupervision"] = NoteSupervision;
-            dictionary["ScrubThirdPartyPlaceholders"] = ScrubThirdPartyPlaceholders as object;
+            dictionary["ScrubThirdPartyPlaceholders"] = ScrubThirdPartyPlaceholders;
 
             if (SortOrder is List<string> sortOrder) {
                 dictionary["SortOrder"] = sortOrder.OfType<object>().ToList();
@@ -41,8 +41,8 @@ namespace NORSANEX.Manifests {
         public static StandardizationSettings FromPropertyList(Dictionary<string, object> propertyList) {
             List<Uri> searchDirectories = propertyList.TryGetProperty<List<object>>("IconSearchDirectories")?.OfType<string>().Select(
                 (path) => {
-                    if (Uri.TryCreate(path, UriKind.Absolute, out Uri absoluteUri) || Uri.TryCreate(path, UriKind.RelativeOrAbsolute, out absoluteUri)) {
-                        return absoluteUri;
+                    if (Uri.TryCreate(path, UriKind.Absolute, out Uri directoryUri) || Uri.TryCreate(path, UriKind.RelativeOrAbsolute, out directoryUri)) {
+                        return directoryUri;
                     }
 
                     return null;

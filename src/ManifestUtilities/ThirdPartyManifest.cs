@@ -248,32 +248,32 @@ namespace NORSANEX.Manifests
                             }
                         case "pfm_range_list_titles":
                             {
-                                if (!subkey.TryGetValue("pfm_type", out var subkeySubkeyPFMType)) break;
-                                if (!(subkeySubkeyPFMType is string subkeySubkeyPFMTypeString)) break;
-                                if (!subkey.TryGetValue("pfm_range_list", out var subkeySubkeyRangeListValue)) break;
+                                if (!subkey.TryGetValue("pfm_type", out var pfmType)) break;
+                                if (!(pfmType is string pfmTypeString)) break;
+                                if (!subkey.TryGetValue("pfm_range_list", out var rangeListValue)) break;
                                 if (subkey.ContainsKey("pfm_range_list_allow_custom_value")) break;
-                                if (!(subkeySubkeyRangeListValue is List<object> subkeySubkeyRangeListValueArray)) break;
+                                if (!(rangeListValue is List<object> rangeList)) break;
 
                                 if (!(kvp.Value is List<object> valueTitles)) break;
-                                if (valueTitles.Count() != subkeySubkeyRangeListValueArray.Count()) break;
+                                if (valueTitles.Count() != rangeList.Count()) break;
 
                                 {
                                     var prettyRangeList = new Dictionary<string, object>();
                                     int index = 0;
-                                    foreach (var subkeySubkeyRangeListValueItem in subkeySubkeyRangeListValueArray)
+                                    foreach (var rangeListItem in rangeList)
                                     {
                                         {
-                                            string? prettyKey = null;
-                                            switch (subkeySubkeyPFMTypeString)
+                                            string prettyKey = null;
+                                            switch (pfmTypeString)
                                             {
                                                 case "string":
-                                                    prettyKey = (subkeySubkeyRangeListValueItem as string);
+                                                    prettyKey = (rangeListItem as string);
                                                     break;
                                                 case "integer":
-                                                    prettyKey = (subkeySubkeyRangeListValueItem as long?)?.ToString();
+                                                    prettyKey = (rangeListItem as long?)?.ToString();
                                                     break;
                                                 case "real":
-                                                    prettyKey = (subkeySubkeyRangeListValueItem as double?)?.ToString();
+                                                    prettyKey = (rangeListItem as double?)?.ToString();
                                                     break;
                                                 default:
                                                     break;
@@ -361,21 +361,21 @@ namespace NORSANEX.Manifests
                             {
                                 // Combine pfm_type and pfm_value_processor values if needed into a new type adapter
                                 if (!(kvp.Value is string valueString)) break;
-                                if (!subkey.TryGetValue("pfm_type", out var subkeySubkeyPFMType)) break;
-                                if (!(subkeySubkeyPFMType is string subkeySubkeyPFMTypeString)) break;
+                                if (!subkey.TryGetValue("pfm_type", out var pfmType)) break;
+                                if (!(pfmType is string pfmTypeString)) break;
 
-                                string? subkeySubkeyPFMValueProcessor = null;
-                                if (subkey.TryGetValue("pfm_value_processor", out var subkeySubkeyPFMValueProcessor1))
+                                string valueProcessor = null;
+                                if (subkey.TryGetValue("pfm_value_processor", out var valueProcessorObject))
                                 {
-                                    if (subkeySubkeyPFMValueProcessor1 is string subkeySubkeyPFMValueProcessorString)
+                                    if (valueProcessorObject is string valueProcessorString)
                                     {
-                                        subkeySubkeyPFMValueProcessor = subkeySubkeyPFMValueProcessorString;
+                                        valueProcessor = valueProcessorString;
                                     }
                                 }
 
                                 if (valueString == "boolean")
                                 {
-                                    if (subkeySubkeyPFMTypeString == "integer" && subkeySubkeyPFMValueProcessor == null)
+                                    if (pfmTypeString == "integer" && valueProcessor == null)
                                     {
                                         convertedSubkey["pfm_imazing_control_type"] = valueString;
                                     }
@@ -386,13 +386,13 @@ namespace NORSANEX.Manifests
                                 }
                                 else if (valueString == "string")
                                 {
-                                    if (subkeySubkeyPFMTypeString == "data")
+                                    if (pfmTypeString == "data")
                                     {
-                                        if (subkeySubkeyPFMValueProcessor == null || subkeySubkeyPFMValueProcessor == "base642data")
+                                        if (valueProcessor == null || valueProcessor == "base642data")
                                         {
                                             convertedSubkey["pfm_imazing_control_type"] = valueString;
                                         }
-                                        else if (subkeySubkeyPFMValueProcessor == "hex2data")
+                                        else if (valueProcessor == "hex2data")
                                         {
                                             convertedSubkey["pfm_imazing_control_type"] = valueString;
                                             convertedSubkey["pfm_imazing_type_adapter"] = "data-to-hex-string";
@@ -413,9 +413,8 @@ namespace NORSANEX.Manifests
                             }
                         case "pfm_range_list":
                             {
-                                if (subkey.TryGetValue("pfm_range_list_allow_custom_value", out var allowCustomValueValue) && allowCustomValueValue is bool)
+                                if (subkey.TryGetValue("pfm_range_list_allow_custom_value", out var allowCustomValueValue) && allowCustomValueValue is bool allowCustomValueBool)
                                 {
-                                    var allowCustomValueBool = (bool)allowCustomValueValue;
                                     if (allowCustomValueBool)
                                     {
                                         convertedSubkey["pfm_imazing_suggestions"] = kvp.Value;

@@ -361,7 +361,7 @@ namespace NORSANEX.Manifests
                     {
                         var fileUrisForCurrentDomain = fileUriToDomainMap.Where(fileUriAndDomainPair => fileUriAndDomainPair.Value == domain).Select(fileUriAndDomainPair => fileUriAndDomainPair.Key).ToList();
 
-                        var originalManifestsForCurrentDomain = originalsUriToManifestContentsMap.Where(uriAndManifestPair => fileUrisForCurrentDomain.Contains(uriAndManifestPair.Key)).ToDictionary<KeyValuePair<Uri, Dictionary<string, object>>, Uri, Dictionary<string, object>>(dictionaryItem => dictionaryItem.Key, dictionaryItem => dictionaryItem.Value);
+                        var originalManifestsForCurrentDomain = originalsUriToManifestContentsMap.Where(uriAndManifestPair => fileUrisForCurrentDomain.Contains(uriAndManifestPair.Key)).ToDictionary(dictionaryItem => dictionaryItem.Key, dictionaryItem => dictionaryItem.Value);
                         standardizationItems.Add(new StandardizationItem { OriginalManifests = originalManifestsForCurrentDomain, Category = GetManifestCategory(originalUri) });
 
                         // Prevent processing a domain's URIs more than once.
@@ -467,7 +467,7 @@ namespace NORSANEX.Manifests
             try
             {
                 var filePaths = Directory.EnumerateFiles(searchUri.LocalPath, "*." + GlobalConstants.PlistFileExtention, SearchOption.AllDirectories);
-                listOfManifests.AddRange(filePaths.Select(URL => new Uri(URL)));
+                listOfManifests.AddRange(filePaths.Select(path => new Uri(path)));
             }
             catch { }
 
@@ -486,24 +486,24 @@ namespace NORSANEX.Manifests
         /// <returns></returns>
         public Uri UriUnderOriginal(string path)
         {
-            var base_Renamed = OriginalManifestsDirectory;
-            if (base_Renamed == null)
+            var baseUri = OriginalManifestsDirectory;
+            if (baseUri == null)
             {
                 return null;
             }
 
-            return UriUnderBase(base_Renamed, path);
+            return UriUnderBase(baseUri, path);
         }
 
         public Uri UriUnderOriginal(Uri uri)
         {
-            var base_Renamed = OriginalManifestsDirectory;
-            if (base_Renamed == null)
+            var baseUri = OriginalManifestsDirectory;
+            if (baseUri == null)
             {
                 return null;
             }
 
-            return UriUnderBase(base_Renamed, uri);
+            return UriUnderBase(baseUri, uri);
         }
 
         public Uri UriUnderRoot(string[] pathComponents)
@@ -512,35 +512,35 @@ namespace NORSANEX.Manifests
         }
         public Uri UriUnderRoot(string path)
         {
-            var base_Renamed = LocalStorageRootDirectory;
-            if (base_Renamed == null)
+            var baseUri = LocalStorageRootDirectory;
+            if (baseUri == null)
             {
                 return null;
             }
 
-            return UriUnderBase(base_Renamed, path);
+            return UriUnderBase(baseUri, path);
         }
 
         public Uri UriUnderRoot(Uri uri)
         {
-            var base_Renamed = LocalStorageRootDirectory;
-            if (base_Renamed == null)
+            var baseUri = LocalStorageRootDirectory;
+            if (baseUri == null)
             {
                 return null;
             }
 
-            return UriUnderBase(base_Renamed, uri);
+            return UriUnderBase(baseUri, uri);
         }
 
         public Uri UriUnderStandardized(Uri uri)
         {
-            var base_Renamed = StandardizedManifestsDirectory;
-            if (base_Renamed == null)
+            var baseUri = StandardizedManifestsDirectory;
+            if (baseUri == null)
             {
                 return null;
             }
 
-            return UriUnderBase(base_Renamed, uri);
+            return UriUnderBase(baseUri, uri);
         }
 
         /// <summary>
@@ -551,7 +551,7 @@ namespace NORSANEX.Manifests
             string preferenceDomain;
             if (manifest.TryGetValue("pfm_domain", out object domainObject))
             {
-                if (domainObject as string is string domain)
+                if (domainObject is string domain)
                 {
                     preferenceDomain = domain;
                 }
@@ -662,9 +662,9 @@ namespace NORSANEX.Manifests
             {
                 if (item.TryGetValue("OriginalPath", out object originalPathObject))
                 {
-                    if (originalPathObject is string originalPathString && item.TryGetValue("StandardizedPath", out object standaredizedPathObject))
+                    if (originalPathObject is string originalPathString && item.TryGetValue("StandardizedPath", out object standardizedPathObject))
                     {
-                        if (standaredizedPathObject is string standardizedPathString && item.TryGetValue("ModificationTime", out object dateTimeObject))
+                        if (standardizedPathObject is string standardizedPathString && item.TryGetValue("ModificationTime", out object dateTimeObject))
                         {
                             if (dateTimeObject is DateTime modificationDate)
                             {
@@ -996,7 +996,7 @@ namespace NORSANEX.Manifests
             string domain;
             if (manifestDictionary.TryGetValue("pfm_domain", out object domainObject))
             {
-                if (domainObject as string is string domainString)
+                if (domainObject is string domainString)
                 {
                     domain = domainString;
                 }
@@ -1027,7 +1027,7 @@ namespace NORSANEX.Manifests
         /// </summary>
         private static List<Dictionary<string, object>> SortManifestsToStandardize(Dictionary<Uri, Dictionary<string, object>> manifestsToSort)
         {
-            var joinedDomains = manifestsToSort.Select(maifestPair => Tuple.Create(maifestPair.Key, maifestPair.Value)).ToList().OrderBy(manifestPair => { manifestPair.Item2.TryGetValue("pfm_title", out object titleObject); return titleObject as string; }).ThenBy(manifestPair => Path.GetFileName(manifestPair.Item1.LocalPath)).ThenBy(manifestPair => manifestPair.Item1.LocalPath).Select(tuple => tuple.Item2);
+            var joinedDomains = manifestsToSort.Select(manifestPair => Tuple.Create(manifestPair.Key, manifestPair.Value)).ToList().OrderBy(manifestPair => { manifestPair.Item2.TryGetValue("pfm_title", out object titleObject); return titleObject as string; }).ThenBy(manifestPair => Path.GetFileName(manifestPair.Item1.LocalPath)).ThenBy(manifestPair => manifestPair.Item1.LocalPath).Select(tuple => tuple.Item2);
             return joinedDomains.ToList();
         }
         #endregion // Reader Shared Methods

@@ -52,10 +52,10 @@ namespace NORSANEX.Manifests {
 
             return await Task.Run(() => {
                 DateTime returnDate = DateTime.MinValue;
-                foreach (Uri originalManifestURL in EnumerateStandardizedManifests()) {
+                foreach (Uri manifestUri in EnumerateStandardizedManifests()) {
                     object manifestObject;
                     try {
-                        manifestObject = PlistCS.Plist.readPlist(originalManifestURL.LocalPath);
+                        manifestObject = PlistCS.Plist.readPlist(manifestUri.LocalPath);
                     } catch {
                         return DateTime.MinValue;
                     }

@@ -16,8 +16,7 @@ namespace NORSANEX.Manifests
         public static String FastenDirectoryPath(string path)
         {
             if (path == null) return null;
-            var f = path;
-            return (f.EndsWith(Path.DirectorySeparatorChar.ToString())) ? path : f + Path.DirectorySeparatorChar;
+            return (path.EndsWith(Path.DirectorySeparatorChar.ToString())) ? path : path + Path.DirectorySeparatorChar;
         }
 
         
@@ -29,8 +28,7 @@ namespace NORSANEX.Manifests
         public static Uri FastenDirectoryUri(Uri uri)
         {
             if (uri == null) return null;
-            var f = uri;
-            return (f.LocalPath.EndsWith(Path.DirectorySeparatorChar.ToString())) ? uri : new Uri(f.LocalPath + Path.DirectorySeparatorChar);
+            return (uri.LocalPath.EndsWith(Path.DirectorySeparatorChar.ToString())) ? uri : new Uri(uri.LocalPath + Path.DirectorySeparatorChar);
         }
 
         /// <summary>

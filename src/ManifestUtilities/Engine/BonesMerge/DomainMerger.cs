@@ -214,9 +214,9 @@ namespace NORSANEX.Manifests
 			}
 
 			HashSet<string> destinationPlatforms;
-			if (targetSubkey.TryGetValue("pfm_platforms", out var platformsValue1) && platformsValue1 is List<object> platformsList1)
+			if (targetSubkey.TryGetValue("pfm_platforms", out var targetPlatformsValue) && targetPlatformsValue is List<object> targetPlatformsList)
 			{
-				destinationPlatforms = new HashSet<string>(platformsList1.OfType<string>());
+				destinationPlatforms = new HashSet<string>(targetPlatformsList.OfType<string>());
 			}
 			else
 			{
