@@ -76,8 +76,8 @@ namespace NORSANEX.Manifests {
             List<Dictionary<string, object>> manifests = new List<Dictionary<string, object>>();
             foreach (var location in uris) {
                 try {
-                    if (Plist.readPlist(location.LocalPath) is Dictionary<string, object> pfMDict4) {
-                        manifests.Add(pfMDict4);
+                    if (Plist.readPlist(location.LocalPath) is Dictionary<string, object> manifest) {
+                        manifests.Add(manifest);
                     }
                 } catch {
                     throw new ErrorOpenningPlist();

@@ -35,10 +35,10 @@ namespace NORSANEX.Manifests
         {
             get
             {
-                var UserContentRoot = UserContentRootUri;
-                if (UserContentRoot != null)
+                var userContentRoot = UserContentRootUri;
+                if (userContentRoot != null)
                 {
-                    return new Uri(UserContentRoot, "Manifests/index");
+                    return new Uri(userContentRoot, "Manifests/index");
                 }
                 return null;
             }
@@ -47,10 +47,10 @@ namespace NORSANEX.Manifests
         {
             get
             {
-                var UserContentRoot = UserContentRootUri;
-                if (UserContentRoot != null)
+                var userContentRoot = UserContentRootUri;
+                if (userContentRoot != null)
                 {
-                    return new Uri(UserContentRoot, "Icons/index");
+                    return new Uri(userContentRoot, "Icons/index");
                 }
                 return null;
             }
@@ -78,8 +78,8 @@ namespace NORSANEX.Manifests
                 {
                     return false;
                 }
-                var StandardizedIndexUri = this.StandardizedIndexUri;
-                if (StandardizedIndexUri == null)
+                var standardizedIndexUri = StandardizedIndexUri;
+                if (standardizedIndexUri == null)
                 {
                     return false;
                 }
@@ -87,7 +87,7 @@ namespace NORSANEX.Manifests
                 {
                     return false;
                 }
-                return File.Exists(StandardizedIndexUri.LocalPath);
+                return File.Exists(standardizedIndexUri.LocalPath);
             }
         }
 
@@ -98,13 +98,13 @@ namespace NORSANEX.Manifests
             get
             {
                 var repositoryAddress = RepositoryAddress;
-                var commitLogBranchUriPathExtension = Branch;
-                if (repositoryAddress == null || commitLogBranchUriPathExtension == null)
+                var branch = Branch;
+                if (repositoryAddress == null || branch == null)
                 {
                     return null;
                 }
                 var builder = new UriBuilder(repositoryAddress);
-                builder.Path = String.Join("/", new string[] { builder.Path.Trim('/'), "commits", commitLogBranchUriPathExtension });
+                builder.Path = String.Join("/", new string[] { builder.Path.Trim('/'), "commits", branch });
                 return builder.Uri;
             }
         }
@@ -391,13 +391,13 @@ namespace NORSANEX.Manifests
 
 
             var entries = new List<IndexItem>();
-            foreach (var domain in indexPlist)
+            foreach (var category in indexPlist)
             {
-                if (domain.Key == "ManagedPreferencesDeveloper")
+                if (category.Key == "ManagedPreferencesDeveloper")
                 {
                     continue;
                 }
-                if (!(domain.Value is Dictionary<string, object> items))
+                if (!(category.Value is Dictionary<string, object> items))
                 {
                     continue;
                 }
@@ -408,21 +408,19 @@ namespace NORSANEX.Manifests
                         continue;
                     }
                     DateTime? dateTime = null;
-                    if (entryDictionary.TryGetValue("modified", out object modified) && modified is DateTime)
+                    if (entryDictionary.TryGetValue("modified", out object modified) && modified is DateTime modifiedDateTime)
                     {
-                        var modifiedDateTime = (DateTime)modified;
                         dateTime = modifiedDateTime;
                     }
-                    string path = (entryDictionary.TryGetValue("path", out object path1) && path1 is string) ? (string)path1 : null;
+                    string path = (entryDictionary.TryGetValue("path", out object pathObject) && pathObject is string pathString) ? pathString : null;
                     if (!IsPathSanitary(path))
                     {
                         continue;
                     }
                     long? version = null;
-                    if (entryDictionary.TryGetValue("version", out object version1) && version1 is long)
+                    if (entryDictionary.TryGetValue("version", out object versionObject) && versionObject is long versionNumber)
                     {
-                        var version2 = (long)version1;
-                        version = version2;
+                        version = versionNumber;
                     }
                     var newIndexItem = new IndexItem
                     {

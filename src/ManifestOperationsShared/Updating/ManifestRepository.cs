@@ -28,7 +28,7 @@ namespace NORSANEX.Manifests
             try
             {
                 var localPaths = Directory.EnumerateFiles(StandardizedManifestsDirectory.LocalPath, "*." + GlobalConstants.PlistFileExtention, System.IO.SearchOption.AllDirectories);
-                uriList.AddRange(localPaths.Select(URL => new Uri(URL)));
+                uriList.AddRange(localPaths.Select(path => new Uri(path)));
             }
             catch { }
             return uriList;
