@@ -10,7 +10,7 @@ if (args.Length != 2)
     return 2;
 }
 
-var repository = new LocalManifestRepository(new Uri(Path.GetFullPath(args[1])), new Uri(Path.GetFullPath(args[0])));
+using var repository = new LocalManifestRepository(new Uri(Path.GetFullPath(args[1])), new Uri(Path.GetFullPath(args[0])));
 repository.CheckForUpdatesAndUpdate();
 
 foreach (var result in repository.Status.LastResults ?? new())

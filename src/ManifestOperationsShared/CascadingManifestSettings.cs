@@ -6,7 +6,7 @@ namespace NORSANEX.Manifests {
         public HashSet<string> supportedPlatforms;
 
         public bool Equals(CascadingManifestSettings other) {
-            return this.supportedPlatforms == other.supportedPlatforms;
+            return this.supportedPlatforms == other.supportedPlatforms || (this.supportedPlatforms != null && other.supportedPlatforms != null && this.supportedPlatforms.SetEquals(other.supportedPlatforms));
         }
 
         public static CascadingManifestSettings NewWithAllPlatforms() {

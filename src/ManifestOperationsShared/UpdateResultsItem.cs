@@ -19,6 +19,7 @@ namespace NORSANEX.Manifests
                     {
                         return ModificationTime.Value.ToShortDateString();
                     }
+                    return "Updated";
                 }
                 return "Removed";
             }

@@ -381,7 +381,7 @@ namespace NORSANEX.Manifests
             HttpResponseMessage response = await HttpClient.GetAsync(downloadAddress, cancellationToken);
             if (response.IsSuccessStatusCode is false)
             {
-                return;
+                throw new RepositoryGitHubRequestFailedException();
             }
 
             Stream stream = await response.Content.ReadAsStreamAsync();

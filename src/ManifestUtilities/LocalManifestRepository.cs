@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace NORSANEX.Manifests
 {
-    public class LocalManifestRepository : UpdatingManifestRepository
+    public class LocalManifestRepository : UpdatingManifestRepository, IDisposable
     {
         private Uri originalManifestsDirectory;
 
@@ -124,6 +124,14 @@ namespace NORSANEX.Manifests
         private void OnOriginalManifestsDirectoryRenamed(object source, RenamedEventArgs e)
         {
             InitiateUpdatesCheck();
+        }
+
+        /// <summary>
+        /// Stops watching the originals folder.
+        /// </summary>
+        public void Dispose()
+        {
+            FileSystemWatcher?.Dispose();
         }
     }
 }

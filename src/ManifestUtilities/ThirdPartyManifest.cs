@@ -251,7 +251,7 @@ namespace NORSANEX.Manifests
                                 if (!subkey.TryGetValue("pfm_type", out var pfmType)) break;
                                 if (!(pfmType is string pfmTypeString)) break;
                                 if (!subkey.TryGetValue("pfm_range_list", out var rangeListValue)) break;
-                                if (subkey.ContainsKey("pfm_range_list_allow_custom_value")) break;
+                                if (subkey.TryGetValue("pfm_range_list_allow_custom_value", out var allowCustomValue) && allowCustomValue is true) break;
                                 if (!(rangeListValue is List<object> rangeList)) break;
 
                                 if (!(kvp.Value is List<object> valueTitles)) break;

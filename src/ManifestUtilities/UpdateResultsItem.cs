@@ -21,7 +21,7 @@ namespace NORSANEX.Manifests {
                     ModificationTime.HasValue) {
                     return ModificationTime.Value.ToShortDateString();
                 }
-                return "Removed";
+                return Status == UpdateStatuses.Updated ? "Updated" : "Removed";
             }
         }
 
@@ -53,8 +53,8 @@ namespace NORSANEX.Manifests {
             return new UpdateResultsItem() {
                 Status = status,
                 Domain = propertyList.TryGetProperty<string>("Domain"),
-                FileModificationDate = propertyList.TryGetProperty<DateTime>("FileModificationTime"),
-                ModificationTime = propertyList.TryGetProperty<DateTime>("ManifestModificationTime")
+                FileModificationDate = propertyList.TryGetProperty<DateTime?>("FileModificationTime"),
+                ModificationTime = propertyList.TryGetProperty<DateTime?>("ManifestModificationTime")
             };
         }
     }

@@ -130,14 +130,15 @@ namespace NORSANEX.Manifests
         {
             updatesCancellationTokenSource?.Cancel();
             updatesCancellationTokenSource = new CancellationTokenSource();
+            var cancellationToken = updatesCancellationTokenSource.Token;
 
             if (mostRecentUpdatesTask != null)
             {
-                mostRecentUpdatesTask = mostRecentUpdatesTask.ContinueWith((Task _) => CheckForUpdatesAndUpdateAsync(updatesCancellationTokenSource.Token)).Unwrap();
+                mostRecentUpdatesTask = mostRecentUpdatesTask.ContinueWith((Task _) => CheckForUpdatesAndUpdateAsync(cancellationToken)).Unwrap();
             }
             else
             {
-                mostRecentUpdatesTask = CheckForUpdatesAndUpdateAsync(updatesCancellationTokenSource.Token);
+                mostRecentUpdatesTask = CheckForUpdatesAndUpdateAsync(cancellationToken);
             }
         }
 
@@ -171,7 +172,7 @@ namespace NORSANEX.Manifests
         /// </summary>
         public void CancelCheckForUpdates()
         {
-            updatesCancellationTokenSource.Cancel();
+            updatesCancellationTokenSource?.Cancel();
         }
 
         /// <summary>
@@ -267,7 +268,7 @@ namespace NORSANEX.Manifests
                 if (domain != null)
                 {
                     var originalUri = new Uri(OriginalManifestsDirectory, indexItem.RelativeOriginalLocation);
-                    manifestModificationDatesMap.TryGetValue(originalUri, out DateTime manifestModificationDate);
+                    DateTime? manifestModificationDate = manifestModificationDatesMap.TryGetValue(originalUri, out DateTime modificationDate) ? modificationDate : (DateTime?)null;
 
                     UpdateResultsItem result;
                     if (resultsDictionary.TryGetValue(domain, out UpdateResultsItem resultsItem))

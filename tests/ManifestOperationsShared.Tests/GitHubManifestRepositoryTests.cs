@@ -88,6 +88,23 @@ namespace NORSANEX.Manifests.Tests
             Assert.Equal(UpdateResultsItem.UpdateStatuses.Removed, repository.Status.LastResults["com.apple.dock"].Status);
             Assert.False(File.Exists(folder["store/standardized/com.apple.dock.plist"]));
             Assert.False(File.Exists(folder["store/local-originals/" + Dock]));
+            var reloaded = new GitHubManifestRepository(folder.Uri("store"), Address, "main").LastUpdates;
+            Assert.Null(reloaded.UpdateResultsItems.Single(item => item.Domain == "com.apple.dock").ModificationTime);
+
+            // A download that fails is reported and tried again at the next update.
+            var latest = Later.AddDays(1);
+            folder.Write(Raw + "Manifests/index", Index(
+                ("ManifestsApple", "Configuration", Entry(General, Earlier)),
+                ("ManagedPreferencesApplications", "com.example.app", Entry(App, latest))));
+            File.Delete(folder[Raw + App]);
+            repository.CheckForUpdatesAndUpdate();
+            Assert.IsType<RepositoryGitHubRequestFailedException>(Assert.Single(repository.Status.Exceptions));
+
+            folder.Write(Raw + App, Manifest("com.example.app", latest, Key("Third")));
+            Thread.Sleep(1100);
+            repository.CheckForUpdatesAndUpdate();
+            Assert.Empty(repository.Status.Exceptions);
+            Assert.Equal(new[] { "Third" }, Names(folder.Read("store/standardized/com.example.app.plist")));
         }
 
         [Fact]

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 using static NORSANEX.Manifests.Tests.Manifests;
 
@@ -98,6 +100,45 @@ namespace NORSANEX.Manifests.Tests
 
             Assert.True(WaitUntil(() => File.Exists(folder["store/standardized/com.example.new.plist"])));
             Assert.True(WaitUntil(() => repository.Status.LastResults.ContainsKey("com.example.new")));
+
+            repository.Dispose();
+            folder.Write("originals/com.example.later.plist", Manifest("com.example.later", Later, Key("Later")));
+            Assert.False(WaitUntil(() => File.Exists(folder["store/standardized/com.example.later.plist"]), 2));
+        }
+
+        /// <summary>
+        /// Records the token that each queued check is given; the first check waits until it is let go.
+        /// </summary>
+        private sealed class QueuedChecks : LocalManifestRepository
+        {
+            public readonly TaskCompletionSource<bool> FirstMayEnd = new TaskCompletionSource<bool>();
+            public readonly List<bool> Cancelled = new List<bool>();
+
+            public QueuedChecks(TestFolder folder) : base(folder.Uri("store"), folder.Uri("originals")) { }
+
+            public override async Task CheckForUpdatesAndUpdateAsync(CancellationToken cancellationToken)
+            {
+                Cancelled.Add(cancellationToken.IsCancellationRequested);
+                if (Cancelled.Count == 1)
+                {
+                    await FirstMayEnd.Task;
+                }
+            }
+        }
+
+        [Fact]
+        public void AQueuedCheckThatIsSupersededIsCancelled()
+        {
+            using var folder = new TestFolder();
+            var repository = new QueuedChecks(folder);
+
+            repository.InitiateUpdatesCheck();
+            repository.InitiateUpdatesCheck();
+            repository.InitiateUpdatesCheck();
+            repository.FirstMayEnd.SetResult(true);
+
+            Assert.True(WaitUntil(() => repository.Cancelled.Count == 3));
+            Assert.Equal(new[] { false, true, false }, repository.Cancelled);
         }
 
         [Fact]
@@ -131,6 +172,8 @@ namespace NORSANEX.Manifests.Tests
 
             Assert.Empty(repository.Status.Exceptions);
             Assert.Equal(UpdateResultsItem.UpdateStatuses.Updated, repository.Status.LastResults["com.example.app"].Status);
+            Assert.Null(repository.Status.LastResults["com.example.app"].ModificationTime);
+            Assert.Equal("Updated", repository.Status.LastResults["com.example.app"].ModificationString);
         }
 
         [Fact]
@@ -157,6 +200,7 @@ namespace NORSANEX.Manifests.Tests
             using var folder = new TestFolder();
 
             var missing = new LocalManifestRepository(folder.Uri("store-gone"), folder.Uri("gone"));
+            missing.CancelCheckForUpdates();
             missing.CheckForUpdatesAndUpdate();
             Assert.IsType<RepositoryOriginalFolderDoesNotExistException>(Assert.Single(missing.Status.Exceptions));
 

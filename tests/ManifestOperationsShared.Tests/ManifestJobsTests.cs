@@ -48,6 +48,8 @@ namespace NORSANEX.Manifests.Tests
             var typedInner = ((List<Dictionary<string, object>>)((List<Dictionary<string, object>>)typed["pfm_subkeys"]).Single()["pfm_subkeys"]).Single();
             Assert.Equal("string", typedInner["pfm_type"]);
             Assert.False(typed.ContainsKey("pfm_title"));
+            var keepingSubkeys = BoneYard.Skeleton(uri, new HashSet<string> { "pfm_subkeys" });
+            Assert.False(((List<Dictionary<string, object>>)keepingSubkeys["pfm_subkeys"]).Single().ContainsKey("pfm_title"));
         }
 
         [Fact]
@@ -56,6 +58,7 @@ namespace NORSANEX.Manifests.Tests
             var manifest = Manifest("Configuration", Later,
                 Key("Mode", "string", ("pfm_segments", new Dictionary<string, object> { ["Basic"] = List("Name", "Port"), ["Expert"] = List("Key") }), ("pfm_range_list_titles", List("Basic", "Expert"))),
                 Key("Port", "integer", ("pfm_range_list", List(80L, 443L)), ("pfm_range_list_titles", List("HTTP", "HTTPS")), ("pfm_n_platforms", List("iOS"))),
+                Key("Level", "integer", ("pfm_range_list", List(1L, 2L)), ("pfm_range_list_titles", List("Low", "High")), ("pfm_range_list_allow_custom_value", false)),
                 Key("Key", "data", ("pfm_type_input", "string"), ("pfm_value_processor", "hex2data"), ("pfm_allowed_file_types", List("public.png", "txt"))));
             manifest["pfm_platforms"] = List("macOS", "iOS");
 
@@ -72,10 +75,11 @@ namespace NORSANEX.Manifests.Tests
             var groups = (Dictionary<string, object>)converted["pfm_imazing_groups"];
             Assert.Equal(new[] { "Name", "Port" }, (List<string>)groups["Basic"]);
             Assert.Equal(new[] { "Basic", "Expert" }, (List<string>)converted["pfm_imazing_groups_order"]);
-            Assert.Equal(new[] { "Key", "Port" }, Names(converted));
+            Assert.Equal(new[] { "Key", "Level", "Port" }, Names(converted));
             var port = Subkey(converted, "Port");
             Assert.Equal(new Dictionary<string, object> { ["80"] = "HTTP", ["443"] = "HTTPS" }, (Dictionary<string, object>)port["pfm_imazing_pretty_range_list"]);
             Assert.Equal(new[] { "macos" }, (List<string>)port["pfm_imazing_platforms"]);
+            Assert.Equal(new Dictionary<string, object> { ["1"] = "Low", ["2"] = "High" }, (Dictionary<string, object>)Subkey(converted, "Level")["pfm_imazing_pretty_range_list"]);
             var key = Subkey(converted, "Key");
             Assert.Equal("string", key["pfm_imazing_control_type"]);
             Assert.Equal("data-to-hex-string", key["pfm_imazing_type_adapter"]);

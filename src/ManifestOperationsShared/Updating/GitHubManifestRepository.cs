@@ -337,7 +337,7 @@ namespace NORSANEX.Manifests
 
 		private async Task DownloadIndividualFileAsync(Uri downloadAddress, Uri savingLocation, CancellationToken cancellationToken)
         {
-            if (!IsPathSanitary(savingLocation.LocalPath))
+            if (!IsPathSanitary(LocalStorageRootDirectory.MakeRelativeUri(savingLocation).ToString()))
             {
                 return;
             }
@@ -351,7 +351,7 @@ namespace NORSANEX.Manifests
 
             if (!response.IsSuccessStatusCode)
             {
-                return;
+                throw new RepositoryGitHubRequestFailedException();
             }
 
             Stream stream = await response.Content.ReadAsStreamAsync();

@@ -7,7 +7,7 @@ using System.IO;
 
 namespace NORSANEX.Manifests
 {
-    public class LocalManifestRepository : UpdatingManifestRepository
+    public class LocalManifestRepository : UpdatingManifestRepository, IDisposable
     {
         public override Uri OriginalManifestsDirectory { get => originalManifestsDirectory; }
         private Uri originalManifestsDirectory;
@@ -126,6 +126,14 @@ namespace NORSANEX.Manifests
         private void OnOriginalManifestsDirectoryRenamed(object source, RenamedEventArgs e)
         {
             InitiateUpdatesCheck();
+        }
+
+        /// <summary>
+        /// Stops watching the originals folder.
+        /// </summary>
+        public void Dispose()
+        {
+            FileSystemWatcher?.Dispose();
         }
     }
 }

@@ -12,7 +12,7 @@ namespace NORSANEX.Manifests
 		public static Dictionary<string, object> Skeleton(Uri inputUri, HashSet<string> keeping = null)
 		{
 			var inputManifest = Utilities.LoadManifests(new List<Uri> { inputUri }).First();
-			var keepingBesideName = keeping != null ? new HashSet<string>(keeping.Except(new HashSet<string> { "pfm_name", "pfm_subkey" })) : null;
+			var keepingBesideName = keeping != null ? new HashSet<string>(keeping.Except(new HashSet<string> { "pfm_name", "pfm_subkeys" })) : null;
 			return GetSubkeySkeleton(inputManifest, keepingBesideName);
 		}
 

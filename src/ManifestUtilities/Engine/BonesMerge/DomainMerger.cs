@@ -11,7 +11,7 @@ namespace NORSANEX.Manifests
 
 		public bool Equals(CascadingManifestSettings other)
 		{
-			return supportedPlatforms == other.supportedPlatforms;
+			return supportedPlatforms == other.supportedPlatforms || (supportedPlatforms != null && other.supportedPlatforms != null && supportedPlatforms.SetEquals(other.supportedPlatforms));
 		}
 
 		public static CascadingManifestSettings NewWithAllPlatforms()
